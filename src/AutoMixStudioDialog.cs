@@ -309,14 +309,14 @@ public class AutoMixStudioDialog : Form
 
     private async Task BrowseFolderAsync(TextBox targetBox, Label countLabel, bool append)
     {
-        using var fbd = new FolderBrowserDialog { Description = append ? "Add Another Folder (Subfolders Included)" : "Select Content Folder (Subfolders Included)", UseDescriptionForTitle = true };
+        using var fbd = new FolderBrowserDialog { Description = append ? "Add Another Folder (Subfolders Included)" : "Select Content Folder (Subfolders Included)" };
         if (fbd.ShowDialog() == DialogResult.OK)
         {
             // Appending skips a folder already listed, compared case-insensitively. Entries are
             // joined with "; ", and empty or blank pieces are ignored.
             if (append && !string.IsNullOrWhiteSpace(targetBox.Text))
             {
-                var current = targetBox.Text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                var current = targetBox.Text.Split(';').Select(p => p.Trim()).Where(p => p.Length > 0);
                 if (!current.Contains(fbd.SelectedPath, StringComparer.OrdinalIgnoreCase))
                 {
                     targetBox.Text = targetBox.Text.TrimEnd(';', ' ') + "; " + fbd.SelectedPath;
@@ -609,15 +609,15 @@ public class AutoMixStudioDialog : Form
                 // The mode switch is awaited before the events are added, and catch-up runs only
                 // after they are in the rundown.
                 await _engine.SwitchModeAsync(PlayoutMode.LinearPlaylist);
-                _engine.AddEventsRange(schedule, reconcile: true);
-                _engine.RecoverAndCatchUp(forceAllCurrentCampaigns: true);
+                _engine.AddEventsRange(schedule);
+                _engine.RecoverAndCatchUp();
                 // This is set only on the transfer path; it stays false on plain generation or any
                 // early return.
                 TransferredToLinear = true;
             }
             else
             {
-                _engine.AddEventsRange(schedule, reconcile: true);
+                _engine.AddEventsRange(schedule);
             }
 
             pbProgress.Style = ProgressBarStyle.Continuous; pbProgress.Value = 100;

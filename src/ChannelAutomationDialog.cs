@@ -552,7 +552,7 @@ namespace Schedulr
                 string guid = item.Guid;
                 // The two earliest items that are still Idle or Preloaded make up the ticker text.
                 var upcoming = _engine.GetPlaylistSnapshot()
-                    .Where(x => x.State == PlaybackState.Idle || x.State == PlaybackState.Preloaded)
+                    .Where(x => x.State == PlaybackState.Queued || x.State == PlaybackState.Preloaded)
                     .OrderBy(x => x.EventStart)
                     .Take(2)
                     .ToList();

@@ -7,7 +7,7 @@ public sealed record LicenseVerificationResult(
     LicenseStatusKind Status,
     string Summary,
     LicensePayload? Payload,
-    bool CanGoLive,
-    DateTime? LastOnlineValidationUtc,
-    bool ValidationDue,
+    bool CanGoLive = false,
+    DateTime? LastOnlineValidationUtc = null,
+    bool ValidationDue = false,
     string? ConflictPeerName = null);

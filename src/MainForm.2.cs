@@ -381,7 +381,7 @@ namespace Schedulr
                     ev.State = PlaybackState.Queued;
                     cursor = ev.EventEnd;
                 }
-                _engine.AddEventsRange(itemsToTransfer, scopeToFilteredDate: true);
+                _engine.AddEventsRange(itemsToTransfer);
                 // Saves to the Linear schedule path by name rather than through the current mode,
                 // which was switched above.
                 _engine.SaveSchedule(AppSettings.GetSchedulePath(PlayoutMode.LinearPlaylist));
@@ -414,7 +414,7 @@ namespace Schedulr
                 {
                     ev.State = PlaybackState.Queued;
                 }
-                _engine.AddEventsRange(itemsToTransfer, scopeToFilteredDate: true);
+                _engine.AddEventsRange(itemsToTransfer);
                 _engine.SaveSchedule(AppSettings.GetSchedulePath(PlayoutMode.Channel247));
             });
 

@@ -724,7 +724,7 @@ namespace Schedulr
         private static string GetTransitionDesc(vMixEvent ev)
         {
             // A cut has no duration, so no milliseconds are shown.
-            if (ev.EventTransition == VmixTransition.Cut) return "Cut";
+            if (ev.EventTransition == vmTransitionType.cut) return "Cut";
             return $"{vMixEvent.TransitionTypeString(ev.EventTransition, ev.CustomTransitionName)} ({ev.EventTransitionTime}ms)";
         }
     }

@@ -577,7 +577,7 @@ namespace Schedulr
                         // files that is i = 0, 5, 10 and 11, reported as 1, 6, 11 and 12 done.
                         if (i % 5 == 0 || i == fileList.Count - 1)
                         {
-                            progress.Report((i + 1, fileList.Count, Path.GetFileName(path)));
+                            ((IProgress<(int Done, int Total, string Current)>)progress).Report((i + 1, fileList.Count, Path.GetFileName(path)));
                         }
                     }
 

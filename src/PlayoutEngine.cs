@@ -1017,7 +1017,7 @@ namespace Schedulr
                     }
 
                     string function = ev.GetvMixApiFunction();
-                    int duration = ev.EventTransition == vmTransitionType.Cut ? 0 : ev.EventTransitionTime;
+                    int duration = ev.EventTransition == vmTransitionType.cut ? 0 : ev.EventTransitionTime;
                     WebClient.Transition(ev.GUID, function, duration);
 
                     lock (_playlistLock)
@@ -1379,7 +1379,7 @@ namespace Schedulr
                                 }
 
                                 string function = ev.GetvMixApiFunction();
-                                int duration = ev.EventTransition == vmTransitionType.Cut ? 0 : ev.EventTransitionTime;
+                                int duration = ev.EventTransition == vmTransitionType.cut ? 0 : ev.EventTransitionTime;
                                 WebClient.Transition(ev.GUID, function, duration);
                                 ItemOnAir?.Invoke(ev);
                             }
@@ -1654,7 +1654,7 @@ namespace Schedulr
 
                             _cutToBlackHold = false;
                             string function = activeScheduled.GetvMixApiFunction();
-                            int duration = activeScheduled.EventTransition == vmTransitionType.Cut ? 0 : activeScheduled.EventTransitionTime;
+                            int duration = activeScheduled.EventTransition == vmTransitionType.cut ? 0 : activeScheduled.EventTransitionTime;
                             WebClient.Transition(activeScheduled.GUID, function, duration);
                             // PlayInput is sent only for items with media, so live inputs and
                             // colour sources get just the transition.
