@@ -219,9 +219,9 @@ public class AutoMixTests : IDisposable
 
         Exception? error = null;
         DialogResult result = DialogResult.None;
-        var ui = new Thread(() =>
+        Application.ThreadException += (_, e) => error ??= e.Exception;
+        bool closed = UiThread.Run(() =>
         {
-            Application.ThreadException += (_, e) => error ??= e.Exception;
             try
             {
                 using var dlg = new AutoMixStudioDialog(engine, day);
@@ -244,9 +244,6 @@ public class AutoMixTests : IDisposable
             }
             catch (Exception ex) { error = ex; }
         });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        bool closed = ui.Join(TimeSpan.FromSeconds(60));
         var rundown = engine.GetPlaylistSnapshot();
         engine.Shutdown();
         string log = Path.Combine(AppSettings.DataFolder, "skipped-media.log");

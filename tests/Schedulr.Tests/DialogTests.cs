@@ -23,18 +23,14 @@ public class DialogTests
         Assert.True(done());
     }
 
-    // The dialogs run with the engine as Program builds it, on a UI thread with the WinForms
-    // synchronization context that Application.Run would install.
+    // The dialogs run with the engine as Program builds it, on the tests' UI thread.
     private static void WithEngine(AppSettings settings, Action<PlayoutEngine> body)
     {
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var engine = new PlayoutEngine(settings);
-        try { body(engine); }
+        try { Assert.True(UiThread.Run(() => body(engine))); }
         finally
         {
             engine.Shutdown();
-            SynchronizationContext.SetSynchronizationContext(previous);
             File.Delete(SettingsFile);
         }
     }

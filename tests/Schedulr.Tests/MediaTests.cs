@@ -8,7 +8,7 @@ namespace Schedulr.Tests;
 
 public class MediaTests : IDisposable
 {
-    private static readonly string Fixtures = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fixtures");
+    private static readonly string Fixtures = Path.Combine(Path.GetDirectoryName(typeof(MediaTests).Assembly.Location)!, "Fixtures");
 
     private readonly string _dir = Directory.CreateDirectory(
         Path.Combine(Path.GetTempPath(), "schedulr-media-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -78,7 +78,7 @@ public class MediaTests : IDisposable
     {
         // A copy of the build without Schedulr.exe.config has no dllmap, so MediaInfo.dll is not
         // found there.
-        foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(typeof(MediaTests).Assembly.Location)!))
         {
             if (Path.GetFileName(file) != "Schedulr.exe.config")
                 File.Copy(file, Path.Combine(_dir, Path.GetFileName(file)));
@@ -119,7 +119,7 @@ public class MediaTests : IDisposable
 
         List<vMixEvent> added = null!;
         bool skippedShown = false;
-        RunOnUiThread(() =>
+        Assert.True(UiThread.Run(() =>
         {
             using var form = new MainForm();
             form.Show();
@@ -154,26 +154,11 @@ public class MediaTests : IDisposable
             // Keep the auto-saved schedule as it was for other tests.
             engine.RemoveEvents(added);
             form.Close();
-        });
+        }));
 
         Assert.Equal(new[] { "clip", "second" }, added.Select(e => e.Title));
         Assert.All(added, e => Assert.Equal(TimeSpan.FromSeconds(1), e.EventDuration));
         Assert.Equal(added[0].EventEnd, added[1].EventStart);
         Assert.True(skippedShown);
-    }
-
-    private static void RunOnUiThread(Action action)
-    {
-        Exception? error = null;
-        var thread = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { action(); }
-            catch (Exception ex) { error = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "UI thread did not finish");
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 }

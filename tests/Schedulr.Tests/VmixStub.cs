@@ -28,7 +28,7 @@ public sealed class VmixStub : IDisposable
         {
             string? fromEnv = Environment.GetEnvironmentVariable("VMIX_STUB");
             if (!string.IsNullOrEmpty(fromEnv)) return fromEnv;
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+            for (var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(VmixStub).Assembly.Location)!); dir != null; dir = dir.Parent)
             {
                 string candidate = Path.Combine(dir.FullName, "stubs", "vMix64", "bin", "vMix64");
                 if (File.Exists(candidate)) return candidate;
