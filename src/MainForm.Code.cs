@@ -180,6 +180,7 @@ namespace Schedulr
 
             _engine.ConnectionStatusChanged += Engine_ConnectionStatusChanged;
             _engine.SafeModeChanged += Engine_SafeModeChanged;
+            _engine.ItemPreloaded += ev => SafeBeginInvoke(() => UpdateEventRowInPlace(ev));
             _engine.ItemOnAir += Engine_ItemOnAir;
             _engine.ItemFinished += Engine_ItemFinished;
             _engine.ItemProgress += Engine_ItemProgress;
