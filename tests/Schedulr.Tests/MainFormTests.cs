@@ -26,7 +26,7 @@ public class MainFormTests : IDisposable
         File.Delete(Path.Combine(AppSettings.DataFolder, "settings.json"));
     }
 
-    private sealed class Ui
+    internal sealed class Ui
     {
         public MainForm Form = null!;
         public PlayoutEngine Engine = null!;
@@ -78,7 +78,7 @@ public class MainFormTests : IDisposable
 
     // Opens MainForm as Program does, waits for the engine's start, runs the body and closes the
     // form. An exception in any UI handler fails the test.
-    private static void WithForm(Action<Ui> body)
+    internal static void WithForm(Action<Ui> body)
     {
         Exception? error = null;
         ThreadExceptionEventHandler onError = (_, e) => error ??= e.Exception;
@@ -121,7 +121,7 @@ public class MainFormTests : IDisposable
         Assert.Null(error);
     }
 
-    private static Button? Find(Control root, string text)
+    internal static Button? Find(Control root, string text)
     {
         if (text.Length == 0) return null;
         foreach (Control child in root.Controls)
