@@ -115,7 +115,8 @@ public class AutoMixStudioDialog : Form
             Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
             ForeColor = BroadcastTheme.TextSecondary,
             Font = new Font("Segoe UI", 8.4f),
-            AutoEllipsis = true
+            AutoEllipsis = true,
+            UseMnemonic = false
         };
 
         pbProgress = new ModernProgressBar
@@ -229,7 +230,7 @@ public class AutoMixStudioDialog : Form
         cbMoodPreset.SelectedIndex = 0;
 
         chkSmoothBpm = new CheckBox { Text = "Enable Smooth BPM Harmonizer", Location = new Point(376, 40), Size = new Size(330, 22), ForeColor = BroadcastTheme.TextPrimary, Checked = true };
-        chkAllowMoviesAnytime = new CheckBox { Text = "Allow Drama & Movies during all dayparts", Location = new Point(376, 64), Size = new Size(330, 22), ForeColor = BroadcastTheme.TextSecondary };
+        chkAllowMoviesAnytime = new CheckBox { Text = "Allow Drama & Movies during all dayparts", Location = new Point(376, 64), Size = new Size(330, 22), ForeColor = BroadcastTheme.TextSecondary, UseMnemonic = false };
 
         var lblRatios = new Label { Text = "Items per programming cycle (set 0 to skip category):", Location = new Point(16, 98), Size = new Size(460, 18), ForeColor = BroadcastTheme.TextSecondary, Font = new Font("Segoe UI", 8.5f) };
 

@@ -90,7 +90,8 @@ namespace Schedulr
                 Font      = new Font("Segoe UI Semibold", 11.5f, FontStyle.Bold),
                 ForeColor = BroadcastTheme.AccentAmber,
                 Location  = new Point(18, 12),
-                AutoSize  = true
+                AutoSize  = true,
+                UseMnemonic = false
             };
             var lblSubtitle = new Label
             {
