@@ -636,21 +636,23 @@ namespace Schedulr
                 s.FallbackInputName = fDrop.Input.Name;
             }
 
-            if (cbIntroBumper.SelectedItem is DropdownItem ibDrop)
+            // With no vMix inputs loaded only "(None)" is on offer, so the saved inputs are kept.
+            bool inputsLoaded = _allInputs.Count > 0;
+            if (inputsLoaded && cbIntroBumper.SelectedItem is DropdownItem ibDrop)
             {
                 // Choosing "(None)" writes an empty GUID and name, clearing the bumper.
                 s.IntroBumperGuid = ibDrop.Guid;
                 s.IntroBumperName = ibDrop.Input?.Name ?? "";
             }
 
-            if (cbOutroBumper.SelectedItem is DropdownItem obDrop)
+            if (inputsLoaded && cbOutroBumper.SelectedItem is DropdownItem obDrop)
             {
                 s.OutroBumperGuid = obDrop.Guid;
                 s.OutroBumperName = obDrop.Input?.Name ?? "";
             }
 
             s.IdentOverlayEnabled = chkIdentOverlay.Checked;
-            if (cbIdentInput.SelectedItem is DropdownItem idDrop)
+            if (inputsLoaded && cbIdentInput.SelectedItem is DropdownItem idDrop)
             {
                 s.IdentOverlayGuid = idDrop.Guid;
                 s.IdentOverlayName = idDrop.Input?.Name ?? "";
@@ -661,7 +663,7 @@ namespace Schedulr
             s.IdentDurationSeconds = (int)nudIdentDuration.Value;
 
             s.RundownOverlayEnabled = chkRundownOverlay.Checked;
-            if (cbRundownInput.SelectedItem is DropdownItem rdDrop)
+            if (inputsLoaded && cbRundownInput.SelectedItem is DropdownItem rdDrop)
             {
                 s.RundownOverlayGuid = rdDrop.Guid;
                 s.RundownOverlayName = rdDrop.Input?.Name ?? "";

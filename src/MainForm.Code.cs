@@ -668,8 +668,8 @@ namespace Schedulr
             if (next != null)
             {
                 lblNextUpTitle.Text = next.Title;
-                // The mm\:ss format drops hours: 3725 seconds shows as "02:05".
-                lblNextUpCountdown.Text = $"Takes in: {TimeSpan.FromSeconds(secondsRemaining):mm\\:ss}";
+                // Hours lead from one hour on: 3725 seconds shows as "1:02:05", 95 as "01:35".
+                lblNextUpCountdown.Text = $"Takes in: {(secondsRemaining >= 3600 ? $"{secondsRemaining / 3600}:" : "")}{TimeSpan.FromSeconds(secondsRemaining):mm\\:ss}";
             }
             else
             {

@@ -826,9 +826,10 @@ namespace Schedulr
                 {
                     lblNextUpTitle.Text = next.Title;
                     // Countdown to the next take, clamped at zero so an overdue item shows 00:00.
-                    // For example, 95 seconds shows "01:35".
+                    // For example, 95 seconds shows "01:35"; hours lead from one hour on, 3725
+                    // seconds showing "1:02:05".
                     int secsLeft = Math.Max(0, (int)(next.EventStart - DateTime.Now).TotalSeconds);
-                    lblNextUpCountdown.Text = $"Takes in: {TimeSpan.FromSeconds(secsLeft):mm\\:ss}";
+                    lblNextUpCountdown.Text = $"Takes in: {(secsLeft >= 3600 ? $"{secsLeft / 3600}:" : "")}{TimeSpan.FromSeconds(secsLeft):mm\\:ss}";
                 }
                 else
                 {

@@ -132,6 +132,8 @@ public static class MediaHelper
             try
             {
                 Directory.CreateDirectory(AppSettings.DataFolder);
+                // Cleared before the snapshot, so an entry stored during the write sets it again.
+                _cacheDirty = false;
                 var snapshot = new Dictionary<string, CachedMediaInfo>(_cache, StringComparer.OrdinalIgnoreCase);
                 // Pruning keeps only entries whose file still exists, newest write time first, up
                 // to 20,000. Keys that are not kept are also removed from the in-memory cache.
@@ -155,11 +157,9 @@ public static class MediaHelper
                 // interrupted write leaves the previous cache intact.
                 File.WriteAllText(tempPath, json);
                 File.Move(tempPath, AppSettings.MediaCachePath, overwrite: true);
-                // This is cleared only after a successful write. After a failure the next
-                // SaveCache tries again.
-                _cacheDirty = false;
             }
-            catch { }
+            // After a failure the flag is set again, so the next SaveCache tries again.
+            catch { _cacheDirty = true; }
         }
     }
 

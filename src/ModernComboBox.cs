@@ -535,6 +535,8 @@ public class ModernComboBox : Control
         {
             if (value == null) return;
             _items.Insert(index, value);
+            // The selection moves with its item, which stays selected.
+            if (index <= _owner._selectedIndex) _owner._selectedIndex++;
             _owner.SyncPopupItems();
             _owner.Invalidate();
         }
@@ -549,9 +551,10 @@ public class ModernComboBox : Control
         public void RemoveAt(int index)
         {
             _items.RemoveAt(index);
-            // The selection is clamped only when it falls past the new end, and this raises no
-            // SelectedIndexChanged.
-            if (_owner._selectedIndex >= _items.Count) _owner._selectedIndex = _items.Count - 1;
+            // The selection moves with its item; removing the selected item clears the selection
+            // and raises SelectedIndexChanged.
+            if (index < _owner._selectedIndex) _owner._selectedIndex--;
+            else if (index == _owner._selectedIndex) _owner.SelectedIndex = -1;
             _owner.SyncPopupItems();
             _owner.Invalidate();
         }

@@ -52,6 +52,9 @@ public class ModernToggleSwitch : Control
         // Focus is taken first so the focus ring and Space/Enter apply to this control.
         if (e.Button == MouseButtons.Left) { Focus(); Checked = !Checked; }
     }
+    // The focus outline is drawn by OnPaint, so gaining or losing focus needs a repaint.
+    protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }
+    protected override void OnLostFocus(EventArgs e) { base.OnLostFocus(e); Invalidate(); }
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);

@@ -179,8 +179,9 @@ namespace Schedulr
             // rounded path stay this colour.
             g.Clear(BroadcastTheme.ResolveOpaqueBackColor(Parent, BroadcastTheme.BgCard));
             // Cleared before the size check, so a control too small to draw has no clickable
-            // cards.
+            // cards or day headers.
             _cardRects.Clear();
+            Array.Clear(_dayHeaderRects, 0, _dayHeaderRects.Length);
 
             Rectangle outerRect = new Rectangle(0, 0, Width - 1, Height - 1);
             // Below 200x100 only the background is painted. No cards or headers are laid out.

@@ -133,12 +133,11 @@ public class PlayoutCalendarCard : Control
         {
             if (cell.rect.Contains(e.Location))
             {
-                // The fields are written directly. SelectedDateChanged fires even when the same
-                // day is clicked again, and the switch to day mode does not raise
-                // FilterModeChanged.
+                // The date field is written directly, so SelectedDateChanged fires even when the
+                // same day is clicked again. The switch to day mode raises FilterModeChanged.
                 _selectedDate = cell.date;
                 CenterWindowOn(_selectedDate);
-                _filterBySelectedDate = true;
+                FilterBySelectedDate = true;
                 Invalidate();
                 SelectedDateChanged?.Invoke(this, _selectedDate);
                 return;

@@ -310,10 +310,13 @@ namespace Schedulr
         {
             string oldSavePath = AppSettings.GetSchedulePath(Settings.Mode);
             // The old schedule is saved before Settings.Mode changes, because the save path is
-            // derived from the mode.
-            SaveSchedule(oldSavePath);
-
-            Settings.Mode = newMode;
+            // derived from the mode. Both happen under the save lock, so a queued auto-save runs
+            // wholly before them or sees the new mode.
+            lock (_saveLock)
+            {
+                SaveSchedule(oldSavePath);
+                Settings.Mode = newMode;
+            }
             Settings.Save();
 
             lock (_playlistLock)
@@ -547,6 +550,8 @@ namespace Schedulr
                     Scheduler.ClearEventList();
                     foreach (var e in Playlist)
                     {
+                        // Items that come back in the new list stay live and keep their input.
+                        if (toAdd.Contains(e)) continue;
                         e.IsCancelled = true;
                         if (e.State == PlaybackState.Preloaded && e.EventType != vmEventType.input)
                             toClose.Add(e.GUID);
@@ -1866,10 +1871,11 @@ namespace Schedulr
             if (IsSafeMode)
                 return;
 
-            // The path is fixed before queuing, so a mode switch before the save runs cannot send
-            // the data to the other mode's file.
-            string targetPath = AppSettings.GetSchedulePath(Settings.Mode);
-            ThreadPool.QueueUserWorkItem(_ => SaveSchedule(targetPath));
+            // The mode and path are fixed before queuing. A mode switch before the save runs has
+            // already saved this mode's schedule and loaded the other, so the save is dropped.
+            var mode = Settings.Mode;
+            string targetPath = AppSettings.GetSchedulePath(mode);
+            ThreadPool.QueueUserWorkItem(_ => { lock (_saveLock) if (Settings.Mode == mode) SaveSchedule(targetPath); });
         }
     }
 }

@@ -485,7 +485,8 @@ namespace Schedulr
                 // Subtracting the segment width starts each pass with the segment behind the left
                 // edge. With Width 200 the segment is 50 px wide and x runs from -50 to 229.
                 int x = _marqueeOffset - segmentWidth;
-                var segment = new Rectangle(Math.Max(1, x), 1, Math.Min(segmentWidth, Width - 2), Height - 2);
+                // The segment is cut to the bar, so it slides in from behind the left edge.
+                var segment = Rectangle.Intersect(new Rectangle(x, 1, segmentWidth, Height - 2), new Rectangle(1, 1, Width - 2, Height - 2));
                 if (segment.Width > 2)
                 {
                     using var segmentPath = BroadcastTheme.CreateRoundedPath(segment, radius);

@@ -204,7 +204,12 @@ namespace Schedulr
             btnP60.Click += (s, e) => AdjustStartTime(60);
 
             var btnNow = CreatePresetBtn("NOW", 484, 92, 74, 26, Color.FromArgb(175, 34, 44), BroadcastTheme.AccentRed);
-            btnNow.Click += (s, e) => { tbStartTime.Text = DateTime.Now.AddSeconds(2).ToString("HH:mm:ss"); };
+            btnNow.Click += (s, e) =>
+            {
+                var now = DateTime.Now.AddSeconds(2);
+                dtpDate.Value = now.Date;
+                tbStartTime.Text = now.ToString("HH:mm:ss");
+            };
 
             var btnD15 = CreatePresetBtn("15m", 16, 124, 54, 24);
             btnD15.Click += (s, e) => { tbDuration.Text = "00:15:00"; };

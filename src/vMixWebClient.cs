@@ -384,11 +384,11 @@ namespace Schedulr
                         }
 
                         // Accepts the file name with or without its extension, e.g. "clip.mp4" or
-                        // "clip".
+                        // "clip", of an input that was not there before.
                         var byName = vMixInputs.LastOrDefault(x =>
                             x.Name.Equals(targetName, System.StringComparison.OrdinalIgnoreCase) ||
                             x.Name.Equals(System.IO.Path.GetFileNameWithoutExtension(path), System.StringComparison.OrdinalIgnoreCase));
-                        if (byName != null && !string.IsNullOrEmpty(byName.Guid))
+                        if (byName != null && !string.IsNullOrEmpty(byName.Guid) && !priorKeys.Contains(byName.Guid))
                         {
                             resolvedGuid = byName.Guid;
                             return true;

@@ -123,4 +123,25 @@ public class DialogTests
             Assert.Contains("select", lblStatus.Text);
         });
     }
+
+    [Fact]
+    public void ComboSelectionStaysOnItsItemWhenItemsAreInsertedOrRemoved()
+    {
+        Assert.True(UiThread.Run(() =>
+        {
+            using var combo = new ModernComboBox();
+            combo.Items.AddRange(new object[] { "a", "b", "c" });
+            combo.SelectedItem = "b";
+            int changes = 0;
+            combo.SelectedIndexChanged += (_, _) => changes++;
+
+            combo.Items.Insert(0, "z");
+            Assert.Equal(("b", 0), (combo.SelectedItem, changes));
+            combo.Items.RemoveAt(0);
+            Assert.Equal(("b", 0), (combo.SelectedItem, changes));
+            // Removing the picked item leaves nothing picked, and says so.
+            combo.Items.Remove("b");
+            Assert.Equal((null, -1, 1), (combo.SelectedItem, combo.SelectedIndex, changes));
+        }));
+    }
 }

@@ -89,6 +89,32 @@ public class LiveTests
     }
 
     [Fact]
+    public void AutoSaveQueuedBeforeAModeSwitchLeavesTheOtherModesRundownOutOfTheOldFile()
+    {
+        var engine = LiveEngine(VmixStub.FreePort());
+        string linear = AppSettings.GetSchedulePath(PlayoutMode.LinearPlaylist);
+        // Holding the save lock keeps the edit's auto-save queued until the switch has loaded the
+        // 24/7 rundown, which has no file and so is empty.
+        object saveLock = typeof(PlayoutEngine).GetField("_saveLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(engine)!;
+        try
+        {
+            lock (saveLock)
+            {
+                engine.AddEvent(new vMixEvent(vmEventType.black, DateTime.Now.AddHours(1), TimeSpan.FromSeconds(10)) { Title = "Linear item" });
+                engine.SwitchMode(PlayoutMode.Channel247);
+            }
+            Thread.Sleep(1000);
+            Assert.Contains("Linear item", File.ReadAllText(linear));
+        }
+        finally
+        {
+            Stop(engine);
+            foreach (var file in new[] { linear, linear + ".bak", Path.Combine(AppSettings.DataFolder, "settings.json") })
+                File.Delete(file);
+        }
+    }
+
+    [Fact]
     public void CutToBlackAddsOneBlackInputAndCutsToItEachTime()
     {
         using var stub = VmixStub.Start();

@@ -156,6 +156,10 @@ public class MainFormFlowTests
             Assert.True(Pump(() => engine.CurrentlyOnAir == second && onAir.Text == "Second" && remaining.Text.StartsWith("-00:00:5")),
                 $"{onAir.Text} {remaining.Text}");
             Assert.Equal(PlaybackState.OnAir, second.State);
+
+            // An item more than an hour away counts down with its hours.
+            engine.AddEvent(new vMixEvent(vmEventType.black, DateTime.Now.AddMinutes(65), TimeSpan.FromMinutes(1)) { Title = "Later" });
+            Assert.True(Pump(() => next.Text == "Later" && countdown.Text.StartsWith("Takes in: 1:0")), countdown.Text);
         });
     }
 
@@ -311,6 +315,14 @@ public class MainFormFlowTests
             Assert.Equal("Show B", Field<TextBox>(form, "tbEventTitle").Text);
             Assert.Equal(new[] { 1 }, rundown.SelectedIndices.Cast<int>());
             Assert.Equal("#02", Field<ModernCardPanel>(form, "pnlEventDetails").RightBadgeText);
+
+            // From the all-items view a day click switches to day mode and tells its listeners.
+            var modes = new List<bool>();
+            calendar.FilterModeChanged += (_, dayOnly) => modes.Add(dayOnly);
+            cells = Field<(Rectangle, DateTime)[]>(calendar, "_dayCells");
+            Press(calendar, cells.First(c => c.Item2 == dayA).Item1);
+            Assert.Equal(new[] { true }, modes);
+            Assert.Equal(1, rundown.VirtualListSize);
         });
     }
 
@@ -330,6 +342,12 @@ public class MainFormFlowTests
             var saved = AppSettings.Load();
             Assert.Equal((true, true, true), (saved.IsRegisteredInWindowsStartup, saved.AutoLaunchvMix, saved.WatchdogEnabled));
             Assert.True(engine.Settings.AutoLaunchvMix && engine.Settings.WatchdogEnabled);
+
+            // Tabbing from the last switch to the first moves the focus outline: both repaint.
+            var repainted = new List<string>();
+            foreach (var name in names) Field<ModernToggleSwitch>(form, name).Invalidated += (_, _) => repainted.Add(name);
+            Field<ModernToggleSwitch>(form, names[0]).Focus();
+            Assert.Equal(new[] { names[2], names[0] }, repainted.Distinct());
 
             using var again = new MainForm();
             again.Show();
@@ -424,6 +442,48 @@ public class MainFormFlowTests
         finally { engine.Shutdown(); }
     }
 
+    // Once shown, the dialog asks vMix for inputs and re-applies the saved settings.
+    private static ChannelAutomationDialog ShowChannelAutomation(PlayoutEngine engine)
+    {
+        var dlg = new ChannelAutomationDialog(engine);
+        bool shown = false;
+        dlg.Shown += (_, _) => shown = true;
+        dlg.Show();
+        Assert.True(Pump(() => shown && Field<Button>(dlg, "btnRefresh").Enabled));
+        return dlg;
+    }
+
+    [Fact]
+    public void ChannelAutomationSavedWithoutvMixInputsKeepsTheSavedInputs()
+    {
+        string settingsFile = Path.Combine(AppSettings.DataFolder, "settings.json");
+        var engine = new PlayoutEngine(new AppSettings
+        {
+            IntroBumperGuid = "intro-key", IntroBumperName = "Intro", OutroBumperGuid = "outro-key",
+            IdentOverlayGuid = "logo-key", RundownOverlayGuid = "ticker-key"
+        });
+        var seen = new List<string>();
+        try
+        {
+            Assert.True(UiThread.Run(() =>
+            {
+                // Demo Mode lists no vMix inputs, so every input combo offers only "(None)".
+                using var dlg = ShowChannelAutomation(engine);
+                using var answer = Answer(seen, "Saved");
+                Click(dlg, "btnSave");
+                Assert.Equal(new[] { "Saved" }, seen.Distinct());
+            }));
+            var saved = AppSettings.Load();
+            Assert.Equal(("intro-key", "Intro", "outro-key", "logo-key", "ticker-key"),
+                (saved.IntroBumperGuid, saved.IntroBumperName, saved.OutroBumperGuid, saved.IdentOverlayGuid, saved.RundownOverlayGuid));
+        }
+        finally
+        {
+            engine.Shutdown();
+            File.Delete(settingsFile);
+        }
+    }
+
     [Theory]
     [InlineData("chkEnableFallback", "Fallback Input Required")]
     [InlineData("chkIdentOverlay", "Ident Input Required")]
@@ -438,12 +498,7 @@ public class MainFormFlowTests
         {
             Assert.True(UiThread.Run(() =>
             {
-                using var dlg = new ChannelAutomationDialog(engine);
-                bool shown = false;
-                dlg.Shown += (_, _) => shown = true;
-                dlg.Show();
-                // Once shown, the dialog asks vMix for inputs and re-applies the saved settings.
-                Assert.True(Pump(() => shown && Field<Button>(dlg, "btnRefresh").Enabled));
+                using var dlg = ShowChannelAutomation(engine);
                 using var answer = Answer(seen, caption, "Saved");
                 Field<CheckBox>(dlg, part).Checked = true;
                 Click(dlg, "btnSave");

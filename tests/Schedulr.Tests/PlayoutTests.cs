@@ -48,6 +48,8 @@ public class PlayoutTests
             var items = Enumerable.Range(0, 3)
                 .Select(i => new vMixEvent(vmEventType.black, start.AddSeconds(i), TimeSpan.FromSeconds(1)) { Title = $"item{i}" })
                 .ToList();
+            // The first item is in the rundown already; the list that replaces it keeps it live.
+            engine.AddEventsRange(items.Take(1));
             engine.AddEventsRange(items, replaceExisting: true);
 
             Assert.True(await WaitUntil(() => log.Count(x => x.State == PlaybackState.Finished) == 3, 15000), "rundown did not finish");
