@@ -79,7 +79,7 @@ namespace Schedulr
             }
         }
 
-        private void btnSave_Click(object? sender, EventArgs e)
+        private void btnSaveAs_Click(object? sender, EventArgs e)
         {
             using var sfd = new SaveFileDialog
             {
@@ -512,14 +512,14 @@ namespace Schedulr
             DateTime targetDay = playoutCalendar.SelectedDate.Date;
             var snapshot = _engine.GetPlaylistSnapshot();
 
-            var lastToday = snapshot
+            var lastOnDay = snapshot
                 .Where(x => x.EventStart.Date == targetDay)
                 .OrderBy(x => x.EventEnd)
                 .LastOrDefault();
 
-            if (lastToday != null)
+            if (lastOnDay != null)
             {
-                return lastToday.EventEnd;
+                return lastOnDay.EventEnd;
             }
 
             if (!playoutCalendar.FilterBySelectedDate && snapshot.Count > 0)

@@ -676,7 +676,7 @@ namespace Schedulr
             btnSaveAs.BorderColor = BroadcastTheme.BorderSubtle;
             btnSaveAs.Font = BroadcastTheme.UiSemiboldFont(7.6f, FontStyle.Bold);
             btnSaveAs.Margin = new Padding(0, 0, 5, 0);
-            btnSaveAs.Click += new EventHandler(btnSave_Click);
+            btnSaveAs.Click += new EventHandler(btnSaveAs_Click);
 
             btnClearRundown.Text = "+ New";
             btnClearRundown.Size = new Size(58, 28);

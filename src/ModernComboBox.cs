@@ -158,7 +158,7 @@ public class ModernComboBox : Control
             // The row under the mouse wins. When the mouse is off the list, the list box's own
             // selection (moved by its arrow keys) is painted as the hover row.
             var isHovered = e.Index == _hoverListIndex ||
-                            (_hoverListIndex < 0 && (((int)e.State & (int)DrawItemState.Selected) == (int)DrawItemState.Selected));
+                            (_hoverListIndex < 0 && (e.State & DrawItemState.Selected) == DrawItemState.Selected);
             using var tint = new SolidBrush(isHovered ? BroadcastTheme.BgRowSelected :
                                             isSelected ? BroadcastTheme.BgElevated : BroadcastTheme.BgHeader);
             e.Graphics.FillRectangle(tint, e.Bounds);
@@ -419,10 +419,10 @@ public class ModernComboBox : Control
         var textBounds = new Rectangle(10, 0, Math.Max(4, Width - arrowWidth - 12), Height);
         // The placeholder is "(None)" for an empty list and "Select..." when there are items but
         // none is chosen.
-        var descriptor = SelectedItem != null ? FormatItem(SelectedItem) :
+        var displayText = SelectedItem != null ? FormatItem(SelectedItem) :
                          _items.Count == 0 ? "(None)" : "Select...";
-        var descriptorColor = (!Enabled || SelectedItem == null) ? BroadcastTheme.TextMuted : BroadcastTheme.TextPrimary;
-        TextRenderer.DrawText(g, descriptor, Font, textBounds, descriptorColor,
+        var displayTextColor = (!Enabled || SelectedItem == null) ? BroadcastTheme.TextMuted : BroadcastTheme.TextPrimary;
+        TextRenderer.DrawText(g, displayText, Font, textBounds, displayTextColor,
             TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
 
         var glyphX = Width - arrowWidth;

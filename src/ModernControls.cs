@@ -1,9 +1,6 @@
 using System;
 using System.Drawing;
 using System.Diagnostics.CodeAnalysis;
-using System.Linq;
-using System.Text.Json;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace Schedulr

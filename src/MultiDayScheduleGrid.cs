@@ -213,7 +213,7 @@ namespace Schedulr
 
             // Draw separation lines & headers for exactly 3 columns
             Font dayLabelFont = BroadcastTheme.UiSemiboldFont(7.6f, FontStyle.Bold);
-            Font countLabelFont = BroadcastTheme.MonoFont(7.6f, FontStyle.Regular);
+            Font timeLabelFont = BroadcastTheme.MonoFont(7.6f, FontStyle.Regular);
             Font eventTitleFont = BroadcastTheme.UiSemiboldFont(7.8f, FontStyle.Bold);
             Font eventSubFont = BroadcastTheme.MonoFont(7.3f, FontStyle.Regular);
 
@@ -275,7 +275,7 @@ namespace Schedulr
                     }
 
                     string timeText = timelineStart.AddMinutes(i * 30).ToString("HH:mm");
-                    BroadcastTheme.DrawCenteredString(g, timeText, countLabelFont,
+                    BroadcastTheme.DrawCenteredString(g, timeText, timeLabelFont,
                         new RectangleF(0, rowY, timeAxisWidth, rowHeight), BroadcastTheme.TextMuted);
                 }
 
@@ -317,8 +317,8 @@ namespace Schedulr
                         // A card counts as on air either by reference or by state. Colour
                         // precedence is on air, then preloaded, then input, then audio, then
                         // default. The selected tint exists only in the default branch.
-                        bool isOnAirMatched = ReferenceEquals(evt, _onAirEvent) || evt.State == PlaybackState.OnAir;
-                        bool isSafeModeMatched = evt.State == PlaybackState.Preloaded;
+                        bool isOnAir = ReferenceEquals(evt, _onAirEvent) || evt.State == PlaybackState.OnAir;
+                        bool isPreloaded = evt.State == PlaybackState.Preloaded;
                         bool isSelected = ReferenceEquals(evt, _selectedEvent);
                         bool isHovered = ReferenceEquals(evt, _hoverEvent);
 
@@ -326,14 +326,14 @@ namespace Schedulr
                         Color foreColor;
                         Color accentColor;
                         Color borderColor;
-                        if (isOnAirMatched)
+                        if (isOnAir)
                         {
                             backColor = BroadcastTheme.AccentBlue;
                             foreColor = Color.White;
                             accentColor = Color.FromArgb(219, 234, 254);
                             borderColor = BroadcastTheme.AccentCyan;
                         }
-                        else if (isSafeModeMatched)
+                        else if (isPreloaded)
                         {
                             backColor = BroadcastTheme.SafeModeBg;
                             foreColor = BroadcastTheme.SafeModeFg;

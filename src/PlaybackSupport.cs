@@ -1,7 +1,7 @@
 namespace Schedulr;
 
 /// <summary>
-/// Member names are lowercase on purpose of form: renaming changes their ToString and Enum.Parse
+/// Member names are lowercase on purpose: renaming changes their ToString and Enum.Parse
 /// text.
 /// </summary>
 public enum vmEventType

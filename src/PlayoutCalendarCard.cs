@@ -172,8 +172,8 @@ public class PlayoutCalendarCard : Control
 
         // The anchor plus 10 days is the Thursday of the middle week. Both the month label and the
         // dimming of out-of-month days follow that day's month.
-        DateTime anchorNextMonday = _anchorMonday.AddDays(10);
-        string anchorMonthLabel = anchorNextMonday.ToString("MMM yyyy");
+        DateTime middleWeekThursday = _anchorMonday.AddDays(10);
+        string anchorMonthLabel = middleWeekThursday.ToString("MMM yyyy");
 
         int navArrowW = BroadcastTheme.ScaleDpi(this, 14);
         int monthLabelW = TextRenderer.MeasureText(anchorMonthLabel, MonthFont).Width + 4;
@@ -230,7 +230,7 @@ public class PlayoutCalendarCard : Control
         // control.
         int gridAvailableH = Math.Max(72, Height - gridTop - BroadcastTheme.ScaleDpi(this, 8));
 
-        int activeMonth = anchorNextMonday.Month;
+        int activeMonth = middleWeekThursday.Month;
 
         for (int idx = 0; idx < 21; idx++)
         {

@@ -83,8 +83,7 @@ namespace Schedulr
             catch
             {
                 // Logs written to the temp folder are never pruned.
-                string tempLog = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"Schedulr_Log_{System.DateTime.Now:yyMMdd-HHmmss}.log");
-                return tempLog;
+                return System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"Schedulr_Log_{System.DateTime.Now:yyMMdd-HHmmss}.log");
             }
         }
 
@@ -521,8 +520,8 @@ namespace Schedulr
         public bool TriggerOverlay(int overlayNumber, string guid, bool inOut)
         {
             // Numbers outside 1–8 are pulled into range, e.g. 0 becomes 1 and 9 becomes 8.
-            int num = Math.Clamp(overlayNumber, 1, 8);
-            string baseFunc = inOut ? $"OverlayInput{num}In" : $"OverlayInput{num}Out";
+            int overlay = Math.Clamp(overlayNumber, 1, 8);
+            string baseFunc = inOut ? $"OverlayInput{overlay}In" : $"OverlayInput{overlay}Out";
             try
             {
                 SendCommand($"api?function={baseFunc}&Input={System.Uri.EscapeDataString(guid)}", false);
