@@ -532,7 +532,7 @@ public class AutoMixStudioDialog : Form
         {
             // Passing ct means a cancel before the task starts also ends in
             // OperationCanceledException.
-            var pipelineResult = await Task.Run(() =>
+            var (schedule, skippedFiles, hitItemCap) = await Task.Run(() =>
             {
                 var musFiles = AutoMixEngine.ScanFolder(musPath, ct);
                 var movFiles = AutoMixEngine.ScanFolder(movPath, ct);
@@ -567,7 +567,6 @@ public class AutoMixStudioDialog : Form
                     startTime, targetHours, mood, smoothBpm, musRatio, comRatio, bmpRatio, movRatio, commRatio, newsRatio, talkRatio, allowMoviesAnytime, ct);
                 return (genResult.Events, allSkipped, genResult.HitItemCap);
             }, ct);
-            var (schedule, skippedFiles, hitItemCap) = pipelineResult;
 
             // Closing the dialog cancels the token, but the work may have finished anyway; skip
             // all UI updates once disposed.

@@ -551,7 +551,7 @@ namespace Schedulr
                 int channel = cbRundownChannel.SelectedIndex + 1;
                 int duration = (int)nudRundownDuration.Value;
                 string guid = item.Guid;
-                // The two earliest items that are still Idle or Preloaded make up the ticker text.
+                // The two earliest items that are still Queued or Preloaded make up the ticker text.
                 var upcoming = _engine.GetPlaylistSnapshot()
                     .Where(x => x.State == PlaybackState.Queued || x.State == PlaybackState.Preloaded)
                     .OrderBy(x => x.EventStart)

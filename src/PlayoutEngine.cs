@@ -783,7 +783,7 @@ namespace Schedulr
                 while (n > 1)
                 {
                     n--;
-                    int k = System.Random.Shared.Next(n + 1);
+                    int k = Random.Shared.Next(n + 1);
                     var temp = active[k];
                     active[k] = active[n];
                     active[n] = temp;
@@ -1695,11 +1695,11 @@ namespace Schedulr
             }
             else if (Settings.FallbackEnabled && !_cutToBlackHold && !string.IsNullOrEmpty(Settings.FallbackInputGuid))
             {
-                bool cued = CurrentlyOnAir != null;
+                bool hasOnAir = CurrentlyOnAir != null;
                 vMixEvent? next = NextUp;
-                bool invalidGuid = false;
+                bool cueImminent = false;
 
-                if (!cued && next != null)
+                if (!hasOnAir && next != null)
                 {
                     TimeSpan untilCue = next.EventStart - now;
                     int runwaySeconds = Math.Max(3, Settings.MediaPreload);
@@ -1708,12 +1708,12 @@ namespace Schedulr
                     // With MediaPreload 2 the runway is max(3, 2) = 3 s, so an item due in 2.5 s
                     // keeps fallback off.
                     if (untilCue.TotalSeconds <= runwaySeconds && untilCue.TotalSeconds >= -1.0)
-                        invalidGuid = true;
+                        cueImminent = true;
                 }
 
                 // The _isInFallbackMode check makes this fire once per idle spell, not on every
                 // tick.
-                if (!cued && !invalidGuid && !_isInFallbackMode)
+                if (!hasOnAir && !cueImminent && !_isInFallbackMode)
                 {
                     _isInFallbackMode = true;
                     FallbackModeChanged?.Invoke(true);

@@ -299,7 +299,7 @@ namespace Schedulr
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
             };
 
-            var lblTitle2 = new Label { Text = "Program / Show Title:", Location = new Point(16, 36), Size = new Size(160, 18), ForeColor = BroadcastTheme.TextSecondary, Font = new Font("Segoe UI", 8.4f) };
+            var lblShowTitle = new Label { Text = "Program / Show Title:", Location = new Point(16, 36), Size = new Size(160, 18), ForeColor = BroadcastTheme.TextSecondary, Font = new Font("Segoe UI", 8.4f) };
             tbTitle = new TextBox { Location = new Point(16, 56), Size = new Size(358, 26), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, BackColor = BroadcastTheme.BgWell, ForeColor = BroadcastTheme.TextPrimary };
 
             var lblTrans = new Label { Text = "Transition:", Location = new Point(388, 36), Size = new Size(90, 18), Anchor = AnchorStyles.Top | AnchorStyles.Right, ForeColor = BroadcastTheme.TextSecondary, Font = new Font("Segoe UI", 8.4f) };
@@ -323,7 +323,7 @@ namespace Schedulr
             StyleInputComboBox(cbOutroBumper);
 
             cardMeta.Controls.AddRange(new Control[] {
-                lblTitle2, tbTitle, lblTrans, cbTransition, nudTransTime,
+                lblShowTitle, tbTitle, lblTrans, cbTransition, nudTransTime,
                 lblIntro, cbIntroBumper, lblOutro, cbOutroBumper
             });
 
@@ -650,7 +650,7 @@ namespace Schedulr
                 }
             }
 
-            var vevent = new vMixEvent(eType, targetDate, duration)
+            var ev = new vMixEvent(eType, targetDate, duration)
             {
                 Title = title,
                 EventPath = path,
@@ -660,11 +660,11 @@ namespace Schedulr
             };
 
             string transStr = cbTransition.SelectedItem?.ToString() ?? "Fade (Mix)";
-            vevent.EventTransition = vMixEvent.TransitionTypeFromString(transStr);
-            // A transition whose enum value is 0 always gets time 0, whatever the spinner holds.
-            vevent.EventTransitionTime = (int)vevent.EventTransition == 0 ? 0 : (int)nudTransTime.Value;
+            ev.EventTransition = vMixEvent.TransitionTypeFromString(transStr);
+            // A cut always gets time 0, whatever the spinner holds.
+            ev.EventTransitionTime = ev.EventTransition == vmTransitionType.cut ? 0 : (int)nudTransTime.Value;
 
-            ResultEvent = vevent;
+            ResultEvent = ev;
             this.DialogResult = DialogResult.OK;
             this.Close();
         }
