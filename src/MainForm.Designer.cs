@@ -146,7 +146,7 @@ namespace Schedulr
             pbStatusBusy = new ToolStripProgressBar();
             lblLastAction = new ToolStripStatusLabel();
 
-            // Form Setup - Premium Modern Studio
+            // Form Setup
             Text = "Schedulr for vMix — Broadcast Playout & Automation";
             Size = new Size(1460, 880);
             MinimumSize = new Size(1240, 720);

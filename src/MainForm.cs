@@ -189,7 +189,7 @@ namespace Schedulr
             scheduleTimeline.SetScheduleData(playoutCalendar.SelectedDate, masterEvents, _engine.CurrentlyOnAir, _selectedEvent);
         }
 
-        // Selection zero-init & loading
+        // Inspector reset, selection & loading
 
         private void ResetInspectorFields()
         {
